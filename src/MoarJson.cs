@@ -26,7 +26,7 @@ public static class MoarJson
         return true;
     }
 
-    public static bool GetBool(JsonElement root, string path, bool defaultValue)
+    public static bool GetBool(JsonElement root, string path, bool defaultValue = false)
     {
         if (!TryGetElement(root, path, out var element))
             return defaultValue;
@@ -43,7 +43,7 @@ public static class MoarJson
     /// Accepts numbers and numeric strings; a fraction like 2.5 or a value outside the int range
     /// falls back to the default.
     /// </summary>
-    public static int GetInt(JsonElement root, string path, int defaultValue)
+    public static int GetInt(JsonElement root, string path, int defaultValue = 0)
     {
         if (!TryGetElement(root, path, out var element))
             return defaultValue;
@@ -56,7 +56,7 @@ public static class MoarJson
         };
     }
 
-    public static double GetDouble(JsonElement root, string path, double defaultValue)
+    public static double GetDouble(JsonElement root, string path, double defaultValue = 0)
     {
         if (!TryGetElement(root, path, out var element))
             return defaultValue;
