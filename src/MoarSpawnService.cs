@@ -224,6 +224,7 @@ public class MoarSpawnService
 
             if (GetConfigBool(config, "zombiesEnabled") && botsObj != null)
             {
+                _zombieService.ResetCurrentEvents(true, GetConfigDouble(config, "zombieWaveQuantity"));
                 BuildZombieWaves(config, locationList!, botsObj);
                 _logger.Info("MOAR: Zombie waves built");
             }
@@ -1173,7 +1174,9 @@ public class MoarSpawnService
         {
             var clonedValue = MoarReflection.GetPropertyValue(clonedBase, propName);
             if (clonedValue == null) continue;
-            MoarReflection.TrySetPropertyValue(baseObj, propName, clonedValue);
+            // A fresh copy is put back, so the build edits it and the snapshot stays as it was.
+            var copy = JsonSerializer.Deserialize(JsonSerializer.Serialize(clonedValue), clonedValue.GetType());
+            MoarReflection.TrySetPropertyValue(baseObj, propName, copy);
         }
     }
 
