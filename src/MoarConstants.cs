@@ -150,7 +150,7 @@ public static class MoarConstants
         {
             ["TriggerId"] = "",
             ["TriggerName"] = "",
-            ["RandomTimeSpawn"] = false,
+            ["IsRandomTimeSpawn"] = false,
             ["Time"] = 120
         }
     };
