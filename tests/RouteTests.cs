@@ -169,5 +169,20 @@ public class RouteTests
         Assert.True(server.Get<MoarGlobalValues>().OverrideConfig.ContainsKey("disableBosses"));
     }
 
+    [Fact]
+    public async Task ThePresetLiesOverConfigJsonAndTheOverridesOverThePresetWhileCustomHasNone()
+    {
+        using var server = await TestServer.Start();
+        var presets = server.Get<MoarPresetService>();
+
+        await server.Call(MoarRoutes.SetPreset, new { Preset = "MORE-BOTS" });
+        await server.Override(new { scavWaveQuantity = 3 });
+        var merged = presets.GetMergedConfig();
+        Assert.Equal((30, 3, 2), (merged["maxBotCap"].GetInt32(), merged["scavWaveQuantity"].GetInt32(), merged["pmcWaveQuantity"].GetInt32()));
+
+        await server.Call(MoarRoutes.SetPreset, new { Preset = "custom" });
+        Assert.Equal(25, presets.GetMergedConfig()["maxBotCap"].GetInt32());
+    }
+
     private static System.Text.Json.Nodes.JsonNode JsonNode(string json) => System.Text.Json.Nodes.JsonNode.Parse(json)!;
 }
