@@ -23,5 +23,5 @@ public class MoarGlobalValues
     public Dictionary<int, List<object>> IndexedMapSpawns { get; set; } = new();
     public Dictionary<int, List<string>> AddedMapZones { get; set; } = new();
     public Dictionary<string, string> SpawnPointTypes { get; set; } = new();
-    public object PlayerSpawn { get; set; }
+    public Dictionary<int, object> PlayerSpawn { get; set; } = new();
 }

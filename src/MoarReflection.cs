@@ -97,11 +97,10 @@ public static class MoarReflection
             }
         }
 
-        // The null-forgiving operator means a null target that is not a dictionary throws here
-        // instead of returning false.
-        var prop = target!.GetType().GetProperty(name, PropFlags);
+        // A null target has no property, so it gives false.
+        var prop = target?.GetType().GetProperty(name, PropFlags);
         if (prop == null && name.Contains('_'))
-            prop = target.GetType().GetProperty(name.Replace("_", ""), PropFlags);
+            prop = target?.GetType().GetProperty(name.Replace("_", ""), PropFlags);
         if (prop == null || !prop.CanWrite)
             return false;
 
@@ -246,16 +245,17 @@ public static class MoarReflection
 
     public static bool SetListProperty(object? target, string propertyName, List<object?> items)
     {
-        var prop = target!.GetType().GetProperty(propertyName, PropFlags);
+        var prop = target?.GetType().GetProperty(propertyName, PropFlags);
         if (prop == null && propertyName.Contains('_'))
-            prop = target.GetType().GetProperty(propertyName.Replace("_", ""), PropFlags);
+            prop = target?.GetType().GetProperty(propertyName.Replace("_", ""), PropFlags);
         if (prop == null || !prop.CanWrite)
             return false;
 
-        // A property type that the resulting list cannot be assigned to makes SetValue throw; that
-        // exception is not caught.
+        // A set or array property, which the cloned list does not fit, gets the items converted
+        // to its type. A type that still does not fit makes SetValue throw; that exception is not
+        // caught.
         var list = CloneList(items, prop.PropertyType);
-        prop.SetValue(target, list);
+        prop.SetValue(target, prop.PropertyType.IsInstanceOfType(list) ? list : ConvertValue(items, prop.PropertyType));
         return true;
     }
 
@@ -361,6 +361,19 @@ public static class MoarReflection
             if (underlying == typeof(List<string>))
             {
                 if (value is HashSet<string> hs) return hs.ToList();
+            }
+
+            // A set or an array cannot be filled as an IList, so it is built here from the items,
+            // each converted to its element type.
+            var elemType = targetType.IsArray ? targetType.GetElementType() : GetListElementType(targetType);
+            if (value is IEnumerable seq && elemType != null && (targetType.IsArray
+                || (targetType.IsAssignableFrom(typeof(HashSet<>).MakeGenericType(elemType))
+                    && !targetType.IsAssignableFrom(typeof(List<>).MakeGenericType(elemType)))))
+            {
+                var items = seq.Cast<object?>().Select(item => ConvertValue(item, elemType)).ToArray();
+                var array = Array.CreateInstance(elemType, items.Length);
+                Array.Copy(items, array, items.Length);
+                return targetType.IsArray ? array : Activator.CreateInstance(typeof(HashSet<>).MakeGenericType(elemType), array);
             }
 
             // If both are lists, try to create a new list of the target element type

@@ -75,10 +75,9 @@ public class MoarRouterCallbacks
         catch (System.Exception ex)
         {
             _logger.Error("MOAR: Error adding bot spawn: " + ex.Message);
+            return new ValueTask<string>("Error");
         }
 
-        // The reply is always "success", even when the add threw; failures show only in the error
-        // log.
         return new ValueTask<string>("success");
     }
 
@@ -165,6 +164,7 @@ public class MoarRouterCallbacks
         catch (System.Exception ex)
         {
             _logger.Error("MOAR: Error deleting bot spawn: " + ex.Message);
+            return new ValueTask<string>("Error");
         }
 
         return new ValueTask<string>("success");
@@ -269,6 +269,7 @@ public class MoarRouterCallbacks
         catch (System.Exception ex)
         {
             _logger.Error("MOAR: Error setting override config: " + ex.Message);
+            return new ValueTask<string>("Error");
         }
 
         return new ValueTask<string>("Success");

@@ -493,9 +493,8 @@ public class MoarSpawnService
             var playerSpawns = mapSpawns.Where(p => SpawnZoneUtils.GetSpawnType(p, _globalValues.SpawnPointTypes) == "player").ToList();
             if (playerSpawns.Count == 0) continue;
             var randomPlayerSpawn = SpawnUtils.GetRandomInArray(playerSpawns);
-            // This overwrites the shared PlayerSpawn each time, so when the loop ends it holds the
-            // last map's point. GetZonesForType later sorts bot zones by distance from that point.
-            _globalValues.PlayerSpawn = randomPlayerSpawn;
+            // Kept per map: GetZonesForType later sorts this map's bot zones by distance from it.
+            _globalValues.PlayerSpawn[i] = randomPlayerSpawn;
             var (pX, pY, pZ) = SpawnZoneUtils.GetPositionFromSpawnPoint(randomPlayerSpawn);
             var sortedPoints = SpawnZoneUtils.GetSortedSpawnPointList(mapSpawns.ToList(), pX, pY, pZ);
             var advConfig = _configStore.AdvancedConfig;
@@ -1109,7 +1108,7 @@ public class MoarSpawnService
         var mapSpawns = _globalValues.IndexedMapSpawns.GetValueOrDefault(mapIndex);
         if (mapSpawns == null) return new List<string> { "" };
 
-        var playerSpawn = _globalValues.PlayerSpawn;
+        var playerSpawn = _globalValues.PlayerSpawn.GetValueOrDefault(mapIndex);
         double pX = 0, pY = 0, pZ = 0;
         if (playerSpawn != null)
         {

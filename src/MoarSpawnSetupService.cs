@@ -187,8 +187,10 @@ public class MoarSpawnSetupService
             allScav = NormalizeScavSpawns(allScav, isGZ, spawnRadiusLimit);
 
             // This list also starts from originalPlayer, so the same point ids can reach both the
-            // PMC and the player lists.
-            var allPmc = AddCustomSpawnPoints(_configStore.PmcSpawns, originalPlayer, mapKey);
+            // PMC and the player lists. It holds copies, so the PMC normalization below leaves the
+            // player points as they were.
+            var pmcCopies = originalPlayer.Select(p => JsonSerializer.Deserialize(JsonSerializer.Serialize(p), p.GetType())!).ToList();
+            var allPmc = AddCustomSpawnPoints(_configStore.PmcSpawns, pmcCopies, mapKey);
             allPmc = SpawnZoneUtils.CleanClosest(allPmc, i, pmcCullingValue);
             allPmc = NormalizePmcSpawns(allPmc, allScav, isGZ, spawnRadiusLimit);
 

@@ -25,6 +25,8 @@ public class SpawnPointTests
         var player = Point(bigmap, "bm-player-1");
         Assert.Equal(("Coop", "Pmc", 1d), (player.Categories[0], player.Sides.Single(), player.ColliderParams.Props.Radius));
         Assert.Equal("ZoneGasStation", player.BotZoneName);
+        // The PMC point is a copy of the player point, which keeps its own zone.
+        Assert.Equal(["ZoneCrossRoad", "ZoneGasStation"], bigmap.SpawnPointParams.Where(p => p.Id == "bm-player-1").Select(p => p.BotZoneName).Order());
         Assert.Equal((20d, "Boss"), (Point(bigmap, "bm-boss").ColliderParams.Props.Radius, Point(bigmap, "bm-boss").Categories.Single()));
         Assert.Equal(bigmap.SpawnPointParams.Select(p => p.BotZoneName).ToHashSet(), bigmap.OpenZones.Split(',').ToHashSet());
         var sandbox = server.Locations.Sandbox!.Base;
