@@ -365,7 +365,7 @@ public static class MoarReflection
 
             // A set or an array cannot be filled as an IList, so it is built here from the items,
             // each converted to its element type.
-            var elemType = targetType.IsArray ? targetType.GetElementType() : GetListElementType(targetType);
+            var elemType = GetListElementType(targetType);
             if (value is IEnumerable seq && elemType != null && (targetType.IsArray
                 || (targetType.IsAssignableFrom(typeof(HashSet<>).MakeGenericType(elemType))
                     && !targetType.IsAssignableFrom(typeof(List<>).MakeGenericType(elemType)))))
