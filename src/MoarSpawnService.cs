@@ -76,24 +76,24 @@ public class MoarSpawnService
 
             if (locationConfig != null)
             {
-                var roc = MoarReflection.GetPropertyValue(locationConfig, "RogueLighthouseSpawnTimeSettings", "rogueLighthouseSpawnTimeSettings");
-                if (roc != null) MoarReflection.TrySetPropertyValue(roc, "WaitTimeSeconds", 60);
+                var rogueSpawnSettings = MoarReflection.GetPropertyValue(locationConfig, "RogueLighthouseSpawnTimeSettings", "rogueLighthouseSpawnTimeSettings");
+                if (rogueSpawnSettings != null) MoarReflection.TrySetPropertyValue(rogueSpawnSettings, "WaitTimeSeconds", 60);
                 MoarReflection.TrySetPropertyValue(locationConfig, "EnableBotTypeLimits", false);
                 MoarReflection.TrySetPropertyValue(locationConfig, "FitLootIntoContainerAttempts", 1);
                 MoarReflection.TrySetPropertyValue(locationConfig, "AddCustomBotWavesToMaps", false);
                 // Empties the server's own custom waves so that only the waves built here are
                 // used.
-                var cw = MoarReflection.GetPropertyValue(locationConfig, "CustomWaves");
-                if (cw != null)
+                var customWaves = MoarReflection.GetPropertyValue(locationConfig, "CustomWaves");
+                if (customWaves != null)
                 {
-                    MoarReflection.TrySetPropertyValue(cw, "Boss", new Dictionary<string, object>());
-                    MoarReflection.TrySetPropertyValue(cw, "Normal", new Dictionary<string, object>());
+                    MoarReflection.TrySetPropertyValue(customWaves, "Boss", new Dictionary<string, object>());
+                    MoarReflection.TrySetPropertyValue(customWaves, "Normal", new Dictionary<string, object>());
                 }
             }
 
-            var locations = _databaseServer.GetTables();
-            var locationsObj = MoarReflection.GetPropertyValue(locations, "Locations", "locations");
-            var botsObj = MoarReflection.GetPropertyValue(locations, "Bots", "bots");
+            var tables = _databaseServer.GetTables();
+            var locationsObj = MoarReflection.GetPropertyValue(tables, "Locations", "locations");
+            var botsObj = MoarReflection.GetPropertyValue(tables, "Bots", "bots");
 
             if (locationsObj == null)
             {
@@ -102,7 +102,6 @@ public class MoarSpawnService
             }
 
             var config = _presetService.GetMergedConfig();
-            var isDebug = GetConfigBool(config, "debug");
 
             // "custom" is matched without regard to case. Any other non-empty forced preset is
             // used as written.
@@ -114,7 +113,6 @@ public class MoarSpawnService
             var locationList = new List<object?>();
             var mapsFound = new List<string>();
             var mapsNotFound = new List<string>();
-            var originalIndices = new List<int>();
 
             var dbKeys = new List<string>();
             foreach (var (key, _) in MoarReflection.EnumerateDictionary(locationsObj))
@@ -134,7 +132,7 @@ public class MoarSpawnService
                 }
             }
 
-            _logger.Info($"MOAR: Locations type = {locationsObj?.GetType().FullName}");
+            _logger.Info($"MOAR: Locations type = {locationsObj.GetType().FullName}");
             _logger.Info($"MOAR: Database location keys ({dbKeys.Count}): {string.Join(", ", dbKeys)}");
 
             foreach (var mapName in MoarConstants.OriginalMapList)
@@ -145,7 +143,6 @@ public class MoarSpawnService
                 {
                     locationList.Add(locObj);
                     mapsFound.Add(mapName);
-                    originalIndices.Add(Array.IndexOf(MoarConstants.OriginalMapList, mapName));
                 }
                 else
                 {
@@ -183,23 +180,23 @@ public class MoarSpawnService
             if (pmcConfig != null)
             {
                 MoarReflection.TrySetPropertyValue(pmcConfig, "RemoveExistingPmcWaves", true);
-                var cPmc = MoarReflection.GetPropertyValue(pmcConfig, "CustomPmcWaves");
-                if (cPmc != null)
+                var customPmcWaves = MoarReflection.GetPropertyValue(pmcConfig, "CustomPmcWaves");
+                if (customPmcWaves != null)
                 {
-                    foreach (var (key, _) in MoarReflection.EnumerateDictionary(cPmc))
+                    foreach (var (key, _) in MoarReflection.EnumerateDictionary(customPmcWaves))
                     {
-                        MoarReflection.TrySetNestedPropertyValue(cPmc, key, new List<object>());
+                        MoarReflection.TrySetNestedPropertyValue(customPmcWaves, key, new List<object>());
                     }
                 }
                 _logger.Info("MOAR: PMC config cleared");
             }
 
-            var p = GetConfigBool(config, "startingPmcs");
-            var rs = GetConfigBool(config, "randomSpawns");
-            var sm = GetConfigBool(config, "spawnSmoothing");
+            var startingPmcs = GetConfigBool(config, "startingPmcs");
+            var randomSpawns = GetConfigBool(config, "randomSpawns");
+            var spawnSmoothing = GetConfigBool(config, "spawnSmoothing");
             // startingPmcs needs random spawns and no smoothing. The change is made only in this
             // run's merged config.
-            if (p && (!rs || sm))
+            if (startingPmcs && (!randomSpawns || spawnSmoothing))
             {
                 _logger.Warning("[MOAR] Starting pmcs on, turning off cascade system and smoothing.");
                 config["spawnSmoothing"] = JsonDocument.Parse("false").RootElement;
@@ -326,10 +323,9 @@ public class MoarSpawnService
             _logger.Warning("MOAR: Cannot create boss location spawn object");
             return null;
         }
-        foreach (var (key, value) in waveDict)
+        foreach (var (propName, value) in waveDict)
         {
             if (value == null) continue;
-            string propName = key;
             // SpawnMode is stored as a set on the wave object, so the list is turned into a
             // HashSet.
             if (propName == "SpawnMode" && value is List<string> modeList)
@@ -353,14 +349,14 @@ public class MoarSpawnService
             }
             // Whole-number chance and time are turned into double, the type these properties
             // expect.
-            if (propName == "BossChance" && value is int intVal)
+            if (propName == "BossChance" && value is int chance)
             {
-                MoarReflection.TrySetPropertyValue(obj, propName, (double)intVal);
+                MoarReflection.TrySetPropertyValue(obj, propName, (double)chance);
                 continue;
             }
-            if (propName == "Time" && value is int intVal2)
+            if (propName == "Time" && value is int time)
             {
-                MoarReflection.TrySetPropertyValue(obj, propName, (double)intVal2);
+                MoarReflection.TrySetPropertyValue(obj, propName, (double)time);
                 continue;
             }
             var sptPropMap = new Dictionary<string, string>
@@ -540,32 +536,32 @@ public class MoarSpawnService
             var location = locationList[i];
             var baseObj = GetBase(location);
             if (baseObj == null) continue;
-            var escape1 = Convert.ToInt32(MoarReflection.GetPropertyValue(baseObj, "EscapeTimeLimit") ?? 40);
+            var escapeTime = Convert.ToInt32(MoarReflection.GetPropertyValue(baseObj, "EscapeTimeLimit") ?? 40);
             var escapeDef = MoarConstants.DefaultEscapeTimes.GetValueOrDefault(mapLocation, 40);
             if (MoarJson.TryGetPropertyCaseInsensitive(mapConfig.RootElement, mapLocation, out var mapSection))
             {
-                var override1 = MoarJson.GetInt(mapSection, "EscapeTimeLimitOverride", 0);
+                var escapeTimeOverride = MoarJson.GetInt(mapSection, "EscapeTimeLimitOverride", 0);
                 var maxCap = 5;
                 // Integer division: only a time of at least 6 times the default triggers the cap,
                 // e.g. 239 of 40 is 5 and is kept, 240 is 6 and becomes 200. It checks the time
                 // read before any override, and only when no override is set.
-                if (override1 == 0 && escape1 / escapeDef > maxCap)
+                if (escapeTimeOverride == 0 && escapeTime / escapeDef > maxCap)
                 {
                     var newEscape = escapeDef * maxCap;
-                    _logger.Warning($"[MOAR] EscapeTimeLimit too high on {mapLocation}: {escape1} => {newEscape}");
+                    _logger.Warning($"[MOAR] EscapeTimeLimit too high on {mapLocation}: {escapeTime} => {newEscape}");
                     MoarReflection.TrySetPropertyValue(baseObj, "EscapeTimeLimit", newEscape);
                 }
-                if (override1 > 0 && escape1 != override1)
+                if (escapeTimeOverride > 0 && escapeTime != escapeTimeOverride)
                 {
-                    Console.WriteLine($"[MOAR] Set {mapLocation} EscapeTimeLimit to {override1} from {escape1}");
-                    MoarReflection.TrySetPropertyValue(baseObj, "EscapeTimeLimit", override1);
-                    MoarReflection.TrySetPropertyValue(baseObj, "EscapeTimeLimitCoop", override1);
-                    MoarReflection.TrySetPropertyValue(baseObj, "EscapeTimeLimitPVE", override1);
+                    Console.WriteLine($"[MOAR] Set {mapLocation} EscapeTimeLimit to {escapeTimeOverride} from {escapeTime}");
+                    MoarReflection.TrySetPropertyValue(baseObj, "EscapeTimeLimit", escapeTimeOverride);
+                    MoarReflection.TrySetPropertyValue(baseObj, "EscapeTimeLimitCoop", escapeTimeOverride);
+                    MoarReflection.TrySetPropertyValue(baseObj, "EscapeTimeLimitPVE", escapeTimeOverride);
                 }
                 // This also uses the time read before the override, with integer division, so it
                 // means at least 3 times the default. Turning off startingPmcs here changes the
                 // shared config that the PMC builder reads next.
-                if (GetConfigBool(config, "startingPmcs") && escape1 / escapeDef > 2)
+                if (GetConfigBool(config, "startingPmcs") && escapeTime / escapeDef > 2)
                 {
                     _logger.Warning("[MOAR] EscapeTimeLimit >2x — disabling startingPmcs for performance.");
                     config["startingPmcs"] = JsonDocument.Parse("false").RootElement;
@@ -806,8 +802,8 @@ public class MoarSpawnService
             var initialSpawnDelay = MoarJson.GetInt(mapSection, "initialSpawnDelay");
             var pmcHotZones = GetStringArray(mapSection, "pmcHotZones");
             var escapeDef = MoarConstants.DefaultEscapeTimes.GetValueOrDefault(mapLocation, 40);
-            var escape1 = Convert.ToInt32(MoarReflection.GetPropertyValue(baseObj, "EscapeTimeLimit") ?? escapeDef);
-            var escapeScale = (int)Math.Round((double)escape1 / escapeDef);
+            var escapeTime = Convert.ToInt32(MoarReflection.GetPropertyValue(baseObj, "EscapeTimeLimit") ?? escapeDef);
+            var escapeScale = (int)Math.Round((double)escapeTime / escapeDef);
 
             var availableZones = GetZonesForType(i, "pmc", randomSpawns);
             if (mapLocation == "laboratory")
@@ -830,7 +826,7 @@ public class MoarSpawnService
             if (availableZones.Count == 0) availableZones = new List<string> { "" };
             if (debug) Console.WriteLine($"[MOAR] {mapLocation} PMC count: {numPmcs}");
 
-            var totalDuration = escape1 * 60;
+            var totalDuration = escapeTime * 60;
             // Rounds half the count up. Both factions get halfPmcs, so an odd total makes one more
             // PMC than asked, e.g. 7 becomes 4 + 4.
             var halfPmcs = (int)Math.Round(numPmcs % 2 == 0 ? numPmcs / 2.0 : (numPmcs + 1.0) / 2);
@@ -893,8 +889,8 @@ public class MoarSpawnService
             MoarReflection.TrySetPropertyValue(baseObj, "OldSpawn", true);
             MoarReflection.TrySetPropertyValue(baseObj, "BotSpawnCountStep", 0);
 
-            var nwse = MoarReflection.GetPropertyValue(baseObj, "NonWaveGroupScenario");
-            if (nwse != null) MoarReflection.TrySetPropertyValue(nwse, "Enabled", false);
+            var nonWaveGroupScenario = MoarReflection.GetPropertyValue(baseObj, "NonWaveGroupScenario");
+            if (nonWaveGroupScenario != null) MoarReflection.TrySetPropertyValue(nonWaveGroupScenario, "Enabled", false);
             MoarReflection.TrySetPropertyValue(baseObj, "BotStartPlayer", 0);
 
             var escapeAdjusted = Convert.ToInt32(MoarReflection.GetPropertyValue(baseObj, "EscapeTimeLimit") ?? 40);
@@ -1017,10 +1013,10 @@ public class MoarSpawnService
             if (numWaves == 0) continue;
 
             var escapeDef = MoarConstants.DefaultEscapeTimes.GetValueOrDefault(mapLocation, 40);
-            var escape1 = Convert.ToInt32(MoarReflection.GetPropertyValue(baseObj, "EscapeTimeLimit") ?? escapeDef);
-            var escapeScale = (int)Math.Round((double)escape1 / escapeDef);
+            var escapeTime = Convert.ToInt32(MoarReflection.GetPropertyValue(baseObj, "EscapeTimeLimit") ?? escapeDef);
+            var escapeScale = (int)Math.Round((double)escapeTime / escapeDef);
             var zombieQty = (int)Math.Round(numWaves * zombieWaveQuantity * escapeScale);
-            var zombieWaves = SpawnUtils.BuildZombie(zombieQty, escape1 * 60, zombieWaveDistribution, 9999);
+            var zombieWaves = SpawnUtils.BuildZombie(zombieQty, escapeTime * 60, zombieWaveDistribution, 9999);
             if (debug) Console.WriteLine($"[MOAR] {mapLocation} generated {zombieWaves.Count} Zombies");
 
             AppendWavesToLocation(baseObj, zombieWaves);
