@@ -158,7 +158,7 @@ public static class SpawnUtils
 
         escapeTimeLimit = isAcceleratedSpawn
             ? (int)Math.Round(escapeTimeLimit * botDistribution)
-            : (int)Math.Round((double)(escapeTimeLimit - spawnTime));
+            : escapeTimeLimit - spawnTime;
 
         // Seconds per bot; later waves start this much later per bot in the wave before.
         var randomSpawnTime = botTotal > 0
@@ -222,7 +222,7 @@ public static class SpawnUtils
                     : new List<string> { "regular", "pve" },
             });
 
-            spawnTime += (int)Math.Round((double)(maxPossibleGroupSize * randomSpawnTime));
+            spawnTime += maxPossibleGroupSize * randomSpawnTime;
             // The leader always counts as one bot, escorts too unless marksman.
             botsLeft -= 1 + (isMarksman ? 0 : groupSize);
 
@@ -255,7 +255,7 @@ public static class SpawnUtils
 
         escapeTimeLimit = isAcceleratedSpawn
             ? (int)Math.Round(escapeTimeLimit * botDistribution)
-            : (int)Math.Round((double)(escapeTimeLimit - spawnTime));
+            : escapeTimeLimit - spawnTime;
 
         var randomSpawnTime = botTotal > 0
             ? (int)Math.Round(escapeTimeLimit / (double)botTotal)
@@ -283,10 +283,10 @@ public static class SpawnUtils
             // Spawn a random single zombie
             var zombieType = GetRandomZombieType();
 
-            var buildBossEscorts = new List<Dictionary<string, object?>>();
+            var escorts = new List<Dictionary<string, object?>>();
             for (var i = 0; i < groupSize; i++)
             {
-                buildBossEscorts.Add(new Dictionary<string, object?>
+                escorts.Add(new Dictionary<string, object?>
                 {
                     ["BossEscortType"] = GetRandomZombieType(),
                     ["BossEscortDifficult"] = new List<string> { "normal" },
@@ -308,13 +308,13 @@ public static class SpawnUtils
                 ["IgnoreMaxBots"] = false,
                 ["RandomTimeSpawn"] = false,
                 ["Time"] = spawnTime,
-                ["Supports"] = buildBossEscorts.Count > 0 ? buildBossEscorts : null,
+                ["Supports"] = escorts.Count > 0 ? escorts : null,
                 ["TriggerId"] = "",
                 ["TriggerName"] = "",
                 ["SpawnMode"] = new List<string> { "regular", "pve" },
             });
 
-            spawnTime += (int)Math.Round((double)(maxPossibleGroupSize * randomSpawnTime));
+            spawnTime += maxPossibleGroupSize * randomSpawnTime;
             botsLeft -= 1 + groupSize;
 
             if (botsLeft <= 0)

@@ -63,9 +63,9 @@ public static class SpawnZoneUtils
             return (0, 0, 0);
         }
 
-        var x = Convert.ToDouble(MoarReflection.GetPropertyValue(position, "x") ?? (object)0);
-        var y = Convert.ToDouble(MoarReflection.GetPropertyValue(position, "y") ?? (object)0);
-        var z = Convert.ToDouble(MoarReflection.GetPropertyValue(position, "z") ?? (object)0);
+        var x = Convert.ToDouble(MoarReflection.GetPropertyValue(position, "x") ?? 0);
+        var y = Convert.ToDouble(MoarReflection.GetPropertyValue(position, "y") ?? 0);
+        var z = Convert.ToDouble(MoarReflection.GetPropertyValue(position, "z") ?? 0);
 
         return (x, y, z);
     }
@@ -128,7 +128,7 @@ public static class SpawnZoneUtils
     /// </summary>
     public static List<object> CleanClosest(List<object> spawnPoints, int mapIndex, double mapCullingNearPointValue)
     {
-        var okaySet = new HashSet<string>();
+        var retiredIds = new HashSet<string>();
         var newSpawnPoints = new List<object>();
         foreach (var point in spawnPoints)
         {
@@ -140,7 +140,7 @@ public static class SpawnZoneUtils
                 var otherId = GetSpawnId(other);
                 // A retired point no longer counts as a neighbour, so of a close pair only the
                 // first seen is retired; d > 0 lets stacked points pass.
-                if (otherId == id || okaySet.Contains(otherId))
+                if (otherId == id || retiredIds.Contains(otherId))
                 {
                     return false;
                 }
@@ -152,7 +152,7 @@ public static class SpawnZoneUtils
 
             if (isClose)
             {
-                okaySet.Add(id);
+                retiredIds.Add(id);
                 MoarReflection.TrySetPropertyValue(point, "DelayToCanSpawnSec", 9999999);
                 MoarReflection.TrySetPropertyValue(point, "CorePointId", 99999);
             }
@@ -210,11 +210,11 @@ public static class SpawnZoneUtils
 
         var mapConfigDoc = configStore.MapConfig;
         var cullingValue = 50.0;
-        if (mapConfigDoc != null && MoarJson.TryGetPropertyCaseInsensitive(mapConfigDoc.RootElement, mapConfigKey, out var mapConfigCaseInsensitive))
+        if (mapConfigDoc != null && MoarJson.TryGetPropertyCaseInsensitive(mapConfigDoc.RootElement, mapConfigKey, out var mapConfigSection))
         {
-            var cullingPlayer = MoarJson.GetDouble(mapConfigCaseInsensitive, "mapCullingNearPointValuePlayer", 50.0);
-            var cullingPmc = MoarJson.GetDouble(mapConfigCaseInsensitive, "mapCullingNearPointValuePmc", 50.0);
-            var cullingScav = MoarJson.GetDouble(mapConfigCaseInsensitive, "mapCullingNearPointValueScav", 50.0);
+            var cullingPlayer = MoarJson.GetDouble(mapConfigSection, "mapCullingNearPointValuePlayer", 50.0);
+            var cullingPmc = MoarJson.GetDouble(mapConfigSection, "mapCullingNearPointValuePmc", 50.0);
+            var cullingScav = MoarJson.GetDouble(mapConfigSection, "mapCullingNearPointValueScav", 50.0);
             // The culling distance is the mean of the three map settings; 50 is used wherever a
             // setting or the map entry is absent.
             cullingValue = (cullingPlayer + cullingPmc + cullingScav) / 3.0;
@@ -241,8 +241,8 @@ public static class SpawnZoneUtils
         }).ToList();
 
         // remove spawns too close to each other
-        var okaySet = new HashSet<string>();
-        var newSpawnsToRemove = new List<JsonElement>();
+        var culledIds = new HashSet<string>();
+        var keptSpawns = new List<JsonElement>();
 
         foreach (var coordEntry in newSpawnList)
         {
@@ -259,7 +259,7 @@ public static class SpawnZoneUtils
                 var oy = MoarJson.GetDouble(other, "y");
                 var oz = MoarJson.GetDouble(other, "z");
                 var otherId = $"{ox}{oy}{oz}";
-                if (okaySet.Contains(otherId))
+                if (culledIds.Contains(otherId))
                 {
                     return false;
                 }
@@ -272,18 +272,16 @@ public static class SpawnZoneUtils
 
             if (stillHasTooClose)
             {
-                okaySet.Add(id);
+                culledIds.Add(id);
             }
             else
             {
-                // Despite the name, this list holds the entries that are kept and is what is
-                // returned.
-                newSpawnsToRemove.Add(coordEntry);
+                keptSpawns.Add(coordEntry);
             }
         }
 
-        Console.WriteLine($"{map} {original.Count} > {newSpawnsToRemove.Count} culled {original.Count - newSpawnsToRemove.Count} spawns");
+        Console.WriteLine($"{map} {original.Count} > {keptSpawns.Count} culled {original.Count - keptSpawns.Count} spawns");
 
-        return newSpawnsToRemove;
+        return keptSpawns;
     }
 }

@@ -81,7 +81,7 @@ public class ZombieService(
             // A zombieWaveQuantity of 0.35 gives count 35. Only the top is clamped at 100, so a
             // negative quantity passes through as a negative count, and -0.01 rounds to -1, which
             // takes the random path.
-            var count = random ? -1 : (int)Math.Round((double)zombieWaveQuantity * 100);
+            var count = random ? -1 : (int)Math.Round(zombieWaveQuantity * 100);
             if (count > 100)
                 count = 100;
 
