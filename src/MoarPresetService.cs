@@ -179,7 +179,6 @@ public class MoarPresetService
                 if (presetObj.ValueKind != JsonValueKind.Object)
                     continue;
 
-                presetObj = preset.Value;
                 foreach (var key in presetObj.EnumerateObject())
                 {
                     // Every key a preset sets should exist in the base config, with names matched

@@ -142,8 +142,7 @@ public static class MoarReflection
 
     public static IList? GetListProperty(object? target, params string[] names)
     {
-        var val = GetPropertyValue(target, names);
-        return val as IList;
+        return GetPropertyValue(target, names) as IList;
     }
 
     public static IList? CloneList(IList source, Type? targetType = null)

@@ -244,7 +244,7 @@ public class MoarRouterCallbacks
     )
     {
         var presets = _presetService.GetPresetList();
-        var payload = presets.Select(p => new { key = p.Item1, value = p.Item2 }).ToList();
+        var payload = presets.Select(p => new { key = p.Title, value = p.Value }).ToList();
         var json = JsonSerializer.Serialize(new { presets = payload });
         return new ValueTask<string>(json);
     }

@@ -294,10 +294,10 @@ public class MoarSpawnSetupService
         }
     }
 
-    private List<object> BuildCustomPlayerSpawnPoints(List<object> pmcSpawns, string map)
+    private List<object> BuildCustomPlayerSpawnPoints(List<object> playerSpawns, string map)
     {
         var result = new List<object>();
-        foreach (var spawn in pmcSpawns)
+        foreach (var spawn in playerSpawns)
         {
             result.Add(spawn);
         }
