@@ -4,12 +4,12 @@ using SPTarkov.Server.Core.Models.Utils;
 namespace Moar.Server;
 
 /// <summary>
-/// Request type for POST /moar/addspawn
+/// Request type for POST /moar/addBotSpawn and /moar/deleteBotSpawn
 /// </summary>
 public record AddSpawnRequest : IRequestData
 {
     /// <summary>
-    /// Gets the map identifier to spawn a player scav on.
+    /// Gets the map identifier the spawn point belongs to.
     /// </summary>
     [JsonPropertyName("map")]
     public string Map { get; init; } = "";
@@ -21,7 +21,7 @@ public record AddSpawnRequest : IRequestData
     public SpawnPosition Position { get; init; } = new();
 
     /// <summary>
-    /// Gets the type of spawn to configure (e.g. "PlayerScav", "none").
+    /// Gets the type of spawn to configure (e.g. "pmc", "scav", "sniper", "player").
     /// </summary>
     [JsonPropertyName("type")]
     public string Type { get; init; } = "";

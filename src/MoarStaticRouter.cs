@@ -1,4 +1,3 @@
-using Moar.Server;
 using SPTarkov.DI.Annotations;
 using SPTarkov.Server.Core.DI;
 using SPTarkov.Server.Core.Models.Eft.Common;
@@ -22,43 +21,43 @@ public class MoarStaticRouter : StaticRouter
             jsonUtil,
             [
                 new RouteAction<EmptyRequestData>(
-                    "/client/match/local/end",
+                    MoarRoutes.ClientMatchLocalEnd,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleClientMatchLocalEnd(url, info, sessionId, output)),
                 new RouteAction<AddSpawnRequest>(
-                    "/moar/addBotSpawn",
+                    MoarRoutes.AddBotSpawn,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleAddBotSpawn(url, info, sessionId, output)),
                 new RouteAction<AddSpawnRequest>(
-                    "/moar/deleteBotSpawn",
+                    MoarRoutes.DeleteBotSpawn,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleDeleteBotSpawn(url, info, sessionId, output)),
                 new RouteAction<EmptyRequestData>(
-                    "/moar/currentPreset",
+                    MoarRoutes.CurrentPreset,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleGetCurrentPreset(url, info, sessionId, output)),
                 new RouteAction<EmptyRequestData>(
-                    "/moar/announcePreset",
+                    MoarRoutes.AnnouncePreset,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleAnnouncePreset(url, info, sessionId, output)),
                 new RouteAction<EmptyRequestData>(
-                    "/moar/getDefaultConfig",
+                    MoarRoutes.GetDefaultConfig,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleGetDefaultConfig(url, info, sessionId, output)),
                 new RouteAction<EmptyRequestData>(
-                    "/moar/getServerConfigWithOverrides",
+                    MoarRoutes.GetServerConfigWithOverrides,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleGetServerConfigWithOverrides(url, info, sessionId, output)),
                 new RouteAction<EmptyRequestData>(
-                    "/moar/getPresets",
+                    MoarRoutes.GetPresets,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleGetPresets(url, info, sessionId, output)),
                 new RouteAction<SetOverrideConfigRequest>(
-                    "/moar/setOverrideConfig",
+                    MoarRoutes.SetOverrideConfig,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleSetOverrideConfig(url, info, sessionId, output)),
                 new RouteAction<SetPresetRequest>(
-                    "/moar/setPreset",
+                    MoarRoutes.SetPreset,
                     async (url, info, sessionId, output) =>
                         await callbacks.HandleSetPreset(url, info, sessionId, output)),
             ])

@@ -5,7 +5,7 @@ using SPTarkov.Server.Core.Models.Utils;
 namespace Moar.Server;
 
 /// <summary>
-/// Request type for POST /moar/setconfigoverride
+/// Request type for POST /moar/setOverrideConfig
 /// </summary>
 public record SetOverrideConfigRequest : IRequestData
 {

@@ -4,7 +4,7 @@ using SPTarkov.Server.Core.Models.Utils;
 namespace Moar.Server;
 
 /// <summary>
-/// Request type for POST /moar/setpreset
+/// Request type for POST /moar/setPreset
 /// </summary>
 public record SetPresetRequest : IRequestData
 {
